@@ -1,13 +1,6 @@
 using UnityEngine;
 using System.Collections.Generic;
 
-public interface IDroneController {
-	string GetId();
-	void SetSpeedFactor(float roll, float pitch, float gaz, float yaw);
-	void OnAction(ActionType actionType, int cmd = 0, params float[] args);
-	void OnEditModeChanged(EditMode editMode);
-}
-
 public class DroneController : MonoBehaviour, IDroneController {
 	private enum AudioType {
 		AUDIO_NON = -1,

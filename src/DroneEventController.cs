@@ -5,13 +5,6 @@ using System.Collections.Generic;
 
 using Xyz.AnzFactory.UI;
 
-public interface IDroneEventController {
-	void OnAction(string id, ActionType actionType, int cmd = 0, params float[] args);
-	void OnStateChanged(ConnectionState state);
-	void OnStateChanged(ConnectionState state, DroneInfo info);
-	void OnEditModeChanged(EditMode editMode);
-}
-
 public class DroneEventController : MonoBehaviour, IDroneEventController, ANZListView.IDataSource, ANZListView.IActionDelegate {
 	public Button ScratchState;
 	public Button DroneState;
@@ -69,9 +62,8 @@ public class DroneEventController : MonoBehaviour, IDroneEventController, ANZLis
 		if (info != null) {
 			switch (state) {
 				case ConnectionState.CONNECTED:
-					// Contains relies on DroneInfo.Equals, which matches when any one field is
-					// equal, so a different drone with, for example, the same battery level is
-					// treated as already listed.
+					// Contains relies on DroneInfo.Equals, which matches when all its fields are
+					// equal.
 					if (!connectedDrones.Contains(info)) {
 						connectedDrones.Add(info);
 					}

@@ -95,14 +95,13 @@ public class DroneInfo : EventArgs, IListItem {
     }
 
     /// <summary>
-    /// Two objects count as equal if any single field matches, not all of them. GetHashCode is not
-    /// overridden.
+    /// Two objects count as equal when all of these fields match. GetHashCode is not overridden.
     /// </summary>
     public override bool Equals (object obj) {
         var other = obj as DroneInfo;
         if (other != null) {
-            return Uuid == other.Uuid || Id == other.Id || Name == other.Name || State == other.State
-                || Alarm == other.Alarm || Battery == other.Battery;
+            return Uuid == other.Uuid && Id == other.Id && Name == other.Name && State == other.State
+                && Alarm == other.Alarm && Battery == other.Battery;
         } else {
          return base.Equals(obj);
         }

@@ -122,9 +122,8 @@ public class DroneServer {
 				OnStateChanged(ConnectionState.DISCONNECTED, activeDrone);
 				activeDrone.Clear();
 			}
-			// Any remaining client is promoted to active, even if the removed one was not the
-			// active client.
-			if (droneClients.Count > 0) {
+			// The first remaining client is promoted to active only when the active one is gone.
+			if (droneClients.Count > 0 && !droneClients.Exists(c => c.Id == activeDrone.Id)) {
 				Debug.Log("DroneServer#Remove:set active drone");
 				activeDrone.Set(droneClients[0]);
 				activeDrone.Active = true;

@@ -1,6 +1,6 @@
 public enum EditMode {
     // not edit mode
-    NON = 0,
+    EDIT_NON = 0,
     /// <summary>
     /// Zero means no edit mode is active.
     /// </summary>

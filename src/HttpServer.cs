@@ -235,10 +235,10 @@ public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
         } else if (path.StartsWith("/grab") && len == 3) {
             switch (args[2]) {
                 case "閉じる":
-                    SendEventMessage(ActionType.ACTION_GRAB, 1);
+                    SendEventMessage(ActionType.ACTION_GRAB, 2);
                     break;
                 case "開く":
-                    SendEventMessage(ActionType.ACTION_GRAB, 2);
+                    SendEventMessage(ActionType.ACTION_GRAB, 1);
                     break;
                 case "開く←→閉じる":
                     SendEventMessage(ActionType.ACTION_GRAB, 3);
@@ -266,7 +266,7 @@ public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
             if (droneEventController != null) {
                 context.Post(_ => {
                     ExecuteEvents.Execute<IDroneEventController>(droneEventController, null,
-                        (x, y) => { x.OnStateChanged(isConnected ? ConnectionState.Connected : ConnectionState.Disconnected);} );
+                        (x, y) => { x.OnStateChanged(isConnected ? ConnectionState.CONNECTED : ConnectionState.DISCONNECTED);} );
                 }, null);
             }
         }
@@ -301,7 +301,7 @@ public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
             if (droneEventController != null) {
                 context.Post(_ => {
                     ExecuteEvents.Execute<IDroneEventController>(droneEventController, null,
-                        (x, y) => { x.OnStateChanged(isConnected ? ConnectionState.Connected : ConnectionState.Disconnected, info);} );
+                        (x, y) => { x.OnStateChanged(isConnected ? ConnectionState.CONNECTED : ConnectionState.DISCONNECTED, info);} );
                 }, null);
             }
         }

@@ -61,7 +61,7 @@ using Object = System.Object;
                 prevEditMode = editMode;
                 Emergency();
             }
-            if (editMode != EditMode.Joy) {
+            if (editMode != EditMode.EDIT_NON) {
                 Refresh();
                 return;
             }

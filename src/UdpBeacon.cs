@@ -48,11 +48,11 @@ public class UdpBeacon : MonoBehaviour {
             udpClient.Connect(new IPEndPoint(IPAddress.Broadcast, port));
             var message = new byte[BEACON_HEADER.Length + 1 + 16 + 16];
             Encoding.ASCII.GetBytes(BEACON_HEADER).CopyTo(message, 0);
-            message[4] = BEACON_VERSION;
-            Guid.NewGuid().ToByteArray().CopyTo(message, 5 + 10);
+            message[BEACON_HEADER.Length] = BEACON_VERSION;
+            Guid.NewGuid().ToByteArray().CopyTo(message, BEACON_HEADER.Length + 1);
             var nameBytes = Encoding.UTF8.GetBytes(beaconName);
             var nameLength = nameBytes.Length > 16 ? 16 : nameBytes.Length;
-            Array.Copy(nameBytes, 0, message, 5 + 16, nameLength);
+            Array.Copy(nameBytes, 0, message, BEACON_HEADER.Length + 1 + 16, nameLength);
             while (isRunning) {
                 try {
                     udpClient.Send(message, message.Length);
