@@ -139,7 +139,7 @@ public class DroneController : MonoBehaviour, IDroneController {
 					PlayAudio(AudioType.AUDIO_HOVER);
 				}
 			}
-		} else {
+		} else if (action == ActionType.ACTION_NON) {
 			PlayAudio(AudioType.AUDIO_NON);
 		}
 	}
