@@ -30,8 +30,8 @@ public static class Program {
                 Command(line);
             }
             Player.Frame();
-            if (frame % 50 == 0 && Status() != status) {
-                Console.WriteLine(status = Status());
+            if (frame % 50 == 0 && Status() is var now && now != status) {
+                Console.WriteLine(status = now);
             }
             Thread.Sleep(20);
         }
