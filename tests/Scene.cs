@@ -34,8 +34,14 @@ public class Scene : IDisposable {
 
     protected static RemoteDroneController Remote => Find<RemoteDroneController>("RemoteDrone");
     protected Vector3 Velocity => drone.GetComponent<Rigidbody>().velocity;
-    protected float Heading => (float)(Math.Atan2((drone.rotation * new Vector3(0, 0, 1)).x, (drone.rotation * new Vector3(0, 0, 1)).z) * 180 / Math.PI);
-    protected string Sound => drone.GetComponent<AudioSource>().isPlaying ? drone.GetComponent<AudioSource>().clip.name : null;
+    protected string Sound => drone.GetComponent<AudioSource>() is var audio && audio.isPlaying ? audio.clip.name : null;
+
+    protected float Heading {
+        get {
+            var forward = drone.rotation * new Vector3(0, 0, 1);
+            return (float)(Math.Atan2(forward.x, forward.z) * 180 / Math.PI);
+        }
+    }
     protected static bool Spinning => GameObject.FindGameObjectsWithTag("Roter").Any(r => r.GetComponent<RoterController>().enabled);
     protected static string Lamp(string button) => Find<Image>(button).sprite?.name;
 
