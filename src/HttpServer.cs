@@ -291,7 +291,7 @@ public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
 
     public void OnDroneConnectionChanged(ConnectionState state, DroneInfo info) {
         Debug.Log("HttpServer#onRemoteDroneEvent:" + (info));
-        UpdateDroneConnection(true, info);
+        UpdateDroneConnection(state == ConnectionState.CONNECTED, info);
     }
 
     private void UpdateDroneConnection(bool isConnected, DroneInfo info) {

@@ -52,6 +52,16 @@ public class RemoteDroneTests : Scene {
     }
 
     [Fact]
+    public void ListShowsThePromotedDroneWhenTheActiveOneLeaves() {
+        using (var alpha = Connect("A", "Alpha"))
+        using (var bravo = Connect("B", "Bravo")) {
+            Assert.True(Until(() => Row(0) == "Alpha"));
+            alpha.Dispose();
+            Assert.True(Until(() => Row(0) == "Bravo"));
+        }
+    }
+
+    [Fact]
     public void GrabShootAndPictureReachTheRemoteDrone() {
         using (var alpha = Connect("A", "Alpha")) {
             var commands = new[] { ("/grab/開く", "[\"open\"]"), ("/grab/閉じる", "[\"close\"]"), ("/grab/開く←→閉じる", "[\"toggle\"]"), ("/shoot", "[\"shoot\"]"), ("/picture", "[\"picture\"]") };
