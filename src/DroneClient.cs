@@ -18,6 +18,8 @@ public class DroneClient {
     private Thread recvThread;
     private readonly Mutex streamLock = new Mutex();
     private volatile bool isRunning;
+    // Bytes read but not yet handled: a read can end inside a message or hold several.
+    private readonly MemoryStream received = new MemoryStream();
 
     // スレッドからの転送データ
     private readonly CtrlData data = new CtrlData();
@@ -65,9 +67,8 @@ public class DroneClient {
         streamLock.WaitOne();
         try {
             if (stream != null) {
-                stream.WriteAsync(bytes, 0, bytes.Length);
-                // This holds DateTime.Now.Ticks in 100 ns units, and it is taken when the write is
-                // started rather than when it ends.
+                stream.Write(bytes, 0, bytes.Length);
+                // This holds DateTime.Now.Ticks in 100 ns units, and it is taken when the write ends.
                 LastSendNanos = DateTime.Now.Ticks;
             } else {
                 Debug.Log("DroneClient#Send: unexpectedly stream is null");
@@ -153,28 +154,46 @@ public class DroneClient {
     }
 
     private string Recv(NetworkStream stream) {
-        MemoryStream ms = new MemoryStream();
         var buff = new byte[1024];
-        int read, length = 0;
-        do {
+        int read;
+        // A whole message left from the last read is returned without reading again.
+        if (MessageLength() == 0) do {
             // One call returns all bytes buffered at the moment, which can be part of a message or
-            // several messages. A read of 0 means the peer closed. With nothing read, the call
-            // returns null.
+            // several messages. A read of 0 means the peer closed. Until a whole message is in,
+            // the call returns null.
             if ((read = stream.Read(buff, 0, buff.Length)) > 0) {
-                ms.Write(buff, 0, read);
-                length += read;
+                received.Write(buff, 0, read);
             } else if (read == 0) {
                 // 接続終了
                 break;
             }
         } while (stream.DataAvailable);
         string result = null;
+        int length = MessageLength();
         if (length > 0) {
-            // GetBuffer can be longer than the data written, so only ms.Length bytes are decoded.
-            result = Encoding.UTF8.GetString(ms.GetBuffer(), 0, (int)ms.Length);
+            // GetBuffer can be longer than the data written, so only the message's bytes are decoded.
+            result = Encoding.UTF8.GetString(received.GetBuffer(), 0, length);
+            byte[] rest = received.ToArray();
+            received.SetLength(0);
+            received.Write(rest, length, rest.Length - length);
         }
-        ms.Close();
         return result;
+    }
+
+    // The length of the first whole JSON object in received, or 0 while it is incomplete. Braces
+    // inside strings are not counted.
+    private int MessageLength() {
+        byte[] bytes = received.GetBuffer();
+        int depth = 0;
+        bool inString = false, escaped = false;
+        for (int i = 0; i < received.Length; i++) {
+            if (escaped) escaped = false;
+            else if (inString) { escaped = bytes[i] == '\\'; inString = bytes[i] != '"'; }
+            else if (bytes[i] == '"') inString = true;
+            else if (bytes[i] == '{') depth++;
+            else if (bytes[i] == '}' && --depth <= 0) return i + 1;
+        }
+        return 0;
     }
 
     private bool HandleMessage(string message) {

@@ -41,11 +41,16 @@ public class DroneServer {
 			serverThread.Abort();
 			serverThread = null;
 		}
-		if (droneClients.Count > 0) {
-			foreach (var client in droneClients) {
-				client.Stop();
+		clientLock.WaitOne();
+		try {
+			if (droneClients.Count > 0) {
+				foreach (var client in droneClients) {
+					client.Stop();
+				}
+				droneClients.Clear();
 			}
-			droneClients.Clear();
+		} finally {
+			clientLock.ReleaseMutex();
 		}
 		Debug.Log("DroneServer#Stop: finished");
 	}
@@ -170,20 +175,24 @@ public class DroneServer {
     	TcpListener listener = new TcpListener(localAddr, port);
 		listener.Start();
 		Debug.Log("DroneServer#Listen: " + (listener.LocalEndpoint as IPEndPoint).Address + ":"+ (listener.LocalEndpoint as IPEndPoint).Port);
-		while (isRunning) {
-			// AcceptTcpClient blocks, so clearing isRunning alone does not end this loop; Stop
-			// also aborts the thread.
-			var client = listener.AcceptTcpClient();
-			if (isRunning && client != null) {
-				clientLock.WaitOne();
-				try {
-					droneClients.Add(new DroneClient(this, client));
-				} finally {
-					clientLock.ReleaseMutex();		// release lock
+		try {
+			while (isRunning) {
+				// AcceptTcpClient blocks, so clearing isRunning alone does not end this loop; Stop
+				// also aborts the thread.
+				var client = listener.AcceptTcpClient();
+				if (isRunning && client != null) {
+					clientLock.WaitOne();
+					try {
+						droneClients.Add(new DroneClient(this, client));
+					} finally {
+						clientLock.ReleaseMutex();		// release lock
+					}
 				}
 			}
+		} finally {
+			// Stop aborts this thread while it waits in AcceptTcpClient, so the port is released here.
+			listener.Stop();
 		}
-		listener.Stop();
 		Debug.Log("DroneServer#Listen: finished");
 	}
 }

@@ -65,7 +65,8 @@ public class UdpBeacon : MonoBehaviour {
                 }
             }
         } catch (ThreadAbortException) {
-            // do nothing
+            // Stop aborts this thread; the abort is cancelled so that the socket below is closed.
+            Thread.ResetAbort();
         } catch (Exception e) {
             Debug.LogException(e);
         }

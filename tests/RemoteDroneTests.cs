@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -48,6 +49,17 @@ public class RemoteDroneTests : Scene {
             var idle = bravo.ReadUntil(KeepAlive);
             Assert.Contains(KeepAlive, idle);
             Assert.DoesNotContain("takeoff", idle);
+        }
+    }
+
+    [Fact]
+    public void PayloadsSplitOrJoinedInReadsAreEachHandled() {
+        using (var alpha = Connect("A", "Alpha")) {
+            var payload = FakeDrone.Payload("A", "Alpha {2}");
+            alpha.Write(payload.Substring(0, 20));
+            Frames(10);
+            alpha.Write(payload.Substring(20) + FakeDrone.Payload("A", "Alpha 3"));
+            Assert.True(Until(() => Remote.GetAvailable().Single().Name == "Alpha 3"));
         }
     }
 
@@ -158,6 +170,8 @@ public class RemoteDroneTests : Scene {
             Assert.True(Until(() => alpha.Closed));
             Assert.Throws<WebException>(() => Get("/poll"));
         }
+        // The beacon's socket is closed: no UDP socket holds its port, 56788 (DDD4).
+        Assert.True(Until(() => !File.ReadAllText("/proc/net/udp").Contains(":DDD4 "), 10));
         using (var listener = Beacon()) {
             IPEndPoint from = null;
             Assert.Throws<SocketException>(() => listener.Receive(ref from));

@@ -95,7 +95,13 @@ public class FakeDrone : IDisposable {
     }
 
     public void Send(string id, string name) {
-        var bytes = Encoding.UTF8.GetBytes("{\"id\":\"" + id + "\",\"name\":\"" + name + "\",\"battery\":50}");
+        Write(Payload(id, name));
+    }
+
+    public static string Payload(string id, string name) => "{\"id\":\"" + id + "\",\"name\":\"" + name + "\",\"battery\":50}";
+
+    public void Write(string text) {
+        var bytes = Encoding.UTF8.GetBytes(text);
         client.GetStream().Write(bytes, 0, bytes.Length);
     }
 
