@@ -116,7 +116,7 @@ public class DroneController : MonoBehaviour, IDroneController {
 		// -4 degrees and 200 gives -15.
 		roll = -roll * tiltFactor;	// direction correction and adjust by factor
 		roll = (Mathf.Abs(roll) > maxTilt) ? Mathf.Sign(roll) * maxTilt : roll;	// limit tilt by verocity
-		// droneBody tilts accounrding to drone velocity in commit/back direction 
+		// droneBody tilts accounrding to drone velocity in front/back direction 
 		float pitch = targetBody.velocity[Z];
 		pitch = pitch * tiltFactor;	// adjust by factor
 		pitch = (Mathf.Abs(pitch) > maxTilt) ? Mathf.Sign(pitch) * maxTilt : pitch;	// limit tilt by velocity
@@ -166,7 +166,7 @@ public class DroneController : MonoBehaviour, IDroneController {
 			case ActionType.ACTION_EMERGENCY:
 			case ActionType.ACTION_RESET_ALL:
 				Emergency();
-				ClearTrai(); 
+				ClearTrail(); 
                 PlayAudio(AudioType.AUDIO_NON);
 				break;
 			case ActionType.ACTION_STOP:
@@ -179,7 +179,7 @@ public class DroneController : MonoBehaviour, IDroneController {
 				PlayAudio(AudioType.AUDIO_HOVER_STOP);
 				break;
 			case ActionType.ACTION_TAKE_OFF:
-				ClearTrai(); 
+				ClearTrail(); 
                 TakeOff();
 				break;
 			case ActionType.ACTION_LANDING:
@@ -284,7 +284,7 @@ public class DroneController : MonoBehaviour, IDroneController {
 	/// Trails that have been left behind are parented to trailHolder, so destroying its children
 	/// clears them all.
 	/// </summary>
-	private void ClearTrai() {
+	private void ClearTrail() {
 		foreach (Transform child in trailHolder.transform) {
 			Destroy(child.gameObject);
 		}
@@ -304,7 +304,6 @@ public class DroneController : MonoBehaviour, IDroneController {
 			activeTrail = null;
 		}
 		if (onoff) {
-			GameObject trailPrefab = GameObject.FindGameObjectWithTag("Trail");
 			if (masterTrail != null) {
 				activeTrail = Instantiate(masterTrail, transform.position, Quaternion.identity);
 				activeTrail.SetActive(true);
