@@ -11,7 +11,7 @@ public class CameraController : MonoBehaviour
 
     public float dampTime = 0.15f;
     public float dampTimeRot = 0.1f;
-    private CameraCtrlType prevContrlType = CameraCtrlType.CAM_CTRL_TRACK_FIX_DIR;
+    private CameraCtrlType prevControlType = CameraCtrlType.CAM_CTRL_TRACK_FIX_DIR;
 
     private static Vector3 FPS_OFFSET = new Vector3(0, 20, 10);
 
@@ -38,10 +38,10 @@ public class CameraController : MonoBehaviour
         Vector3 smoothTrans = transform.position;
 
         // CameraCtrlTypeが変化した時はトラッキングしない
-        bool _switched = prevContrlType != controlType;
+        bool _switched = prevControlType != controlType;
         // Because this is updated before the switch, _switched is true only for the first
         // FixedUpdate after controlType changes.
-        prevContrlType = controlType;
+        prevControlType = controlType;
 
         switch (controlType) {
         case CameraCtrlType.CAM_CTRL_FPS:
