@@ -35,7 +35,7 @@ public class DroneClient {
     public int Pitch { get { return data.Pitch; } }
     public int Gaz { get { return data.Gaz; } }
     public int Yaw { get { return data.Yaw; } }
-    public long LastSendNanos { get; protected set; }
+    public long LastSendTicks { get; protected set; }
 
     // 親から呼ばれる
     public DroneClient(DroneServer parent, TcpClient client) {
@@ -45,7 +45,7 @@ public class DroneClient {
         // A Read with no data for 2 s throws, and ReceiveLoop counts that as one retry.
         stream.ReadTimeout = 2000;
         stream.WriteTimeout = 2000;
-        this.LastSendNanos = 0;
+        this.LastSendTicks = 0;
         this.isRunning = true;
         // 受信スレッドを起動
         this.recvThread = new Thread(new ThreadStart(ReceiveLoop));
@@ -68,15 +68,15 @@ public class DroneClient {
         try {
             if (stream != null) {
                 stream.Write(bytes, 0, bytes.Length);
-                // This holds DateTime.Now.Ticks in 100 ns units, and it is taken when the write ends.
-                LastSendNanos = DateTime.Now.Ticks;
+                // Taken when the write ends.
+                LastSendTicks = DateTime.Now.Ticks;
             } else {
                 Debug.Log("DroneClient#Send: unexpectedly stream is null");
             }
         } finally {
             streamLock.ReleaseMutex();
         }
-        return LastSendNanos;
+        return LastSendTicks;
     }
 
     public long Send(CtrlData data) {
@@ -90,7 +90,7 @@ public class DroneClient {
                 Debug.Log("DroneClient#Send: failed to send " + e);
             }
         }
-        return LastSendNanos;
+        return LastSendTicks;
     }
 
     private void InternalStop() {
@@ -110,7 +110,7 @@ public class DroneClient {
         } finally {
             streamLock.ReleaseMutex();
         }
-        LastSendNanos = 0;
+        LastSendTicks = 0;
     }
 
     // スレッドで受信ループ

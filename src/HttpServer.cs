@@ -6,7 +6,7 @@ using UnityEngine.EventSystems;
 
 public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
     public GameObject droneEventController;
-    private const long MAX_UPDATE_INTERVAL_NS = 20000000L;
+    private const long MAX_UPDATE_INTERVAL_TICKS = 20000000L;
 
     public string path = "http://*:";
     public int port = 23456;
@@ -33,10 +33,10 @@ public class HttpServer : MonoBehaviour, IRemoteDroneEventController {
     }
 
     void Update() {
-        if (DateTime.Now.Ticks - Interlocked.Read(ref lastScratchUpdateTime) > MAX_UPDATE_INTERVAL_NS) {
+        if (DateTime.Now.Ticks - Interlocked.Read(ref lastScratchUpdateTime) > MAX_UPDATE_INTERVAL_TICKS) {
             UpdateScratchConnection(false);
         }
-        if (DateTime.Now.Ticks - Interlocked.Read(ref lastDroneUpdateTime) > MAX_UPDATE_INTERVAL_NS) {
+        if (DateTime.Now.Ticks - Interlocked.Read(ref lastDroneUpdateTime) > MAX_UPDATE_INTERVAL_TICKS) {
             UpdateDroneConnection(false, null);
         }
     }

@@ -7,7 +7,7 @@ using Object = System.Object;
 
     public class RemoteDroneController : MonoBehaviour, IDroneController {
         public GameObject remoteDroneEventController;
-        private const long MIN_SEND_INTERVAL_NS = 10000000L;
+        private const long MIN_SEND_INTERVAL_TICKS = 10000000L;
 
         public string id = "0";
         public int listenPort = 56789;
@@ -21,7 +21,7 @@ using Object = System.Object;
         private SynchronizationContext context;
         private DroneServer droneServer;
         private volatile bool requestSend;
-        private long lastSendNanos;
+        private long lastSendTicks;
 
         void Start() {
             context = System.Threading.SynchronizationContext.Current;
@@ -39,10 +39,10 @@ using Object = System.Object;
         }
 
         private void Update() {
-            if (requestSend || ((DateTime.Now.Ticks - lastSendNanos) > MIN_SEND_INTERVAL_NS)) {
+            if (requestSend || ((DateTime.Now.Ticks - lastSendTicks) > MIN_SEND_INTERVAL_TICKS)) {
                 requestSend = false;
                 if (droneServer != null) {
-                    lastSendNanos = droneServer.Update(currentData);
+                    lastSendTicks = droneServer.Update(currentData);
                     currentData.ClearCmds();
                 }
             }
